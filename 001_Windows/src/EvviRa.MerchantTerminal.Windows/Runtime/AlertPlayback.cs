@@ -1,0 +1,8 @@
+namespace EvviRa.MerchantTerminal.Windows.Runtime;
+
+internal enum AlertPlaybackResult
+{
+    Completed,
+    Failed,
+    Cancelled
+}

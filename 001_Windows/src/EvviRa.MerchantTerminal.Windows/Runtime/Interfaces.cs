@@ -1,0 +1,6 @@
+namespace EvviRa.MerchantTerminal.Windows.Runtime;
+
+public interface IWindowsStartupRegistration
+{
+    bool Apply(bool enabled);
+}
