@@ -111,7 +111,7 @@ public static class PrintStateMachine
         {
             attempt.State = "submitted";
         }
-        else if (submission.Disposition == PrintSubmissionDisposition.PreSubmission)
+        else if (submission.Disposition == PrintSubmissionDisposition.PreflightRejected)
         {
             attempt.OutputStartedEvidence = false;
             attempt.State = "failed";
@@ -380,7 +380,7 @@ public static class PrintStateMachine
             attempt.State = "submitted";
             attempt.PendingServerResult = "submitted";
         }
-        else if (submission.Disposition == PrintSubmissionDisposition.PreSubmission)
+        else if (submission.Disposition == PrintSubmissionDisposition.PreflightRejected)
         {
             // Hardware/job refusal before a job is durably accepted; generic code/spooler noise is Unknown.
             attempt.State = "failed_preflight";
