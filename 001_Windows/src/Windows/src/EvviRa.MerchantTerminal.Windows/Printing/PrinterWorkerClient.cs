@@ -62,7 +62,7 @@ internal sealed class PrinterWorkerClient : IPrinterClient
         }
         catch (InvalidDataException error)
         {
-            return new() { Disposition = PrintSubmissionDisposition.Rejected, SafeCode = "printer_request_invalid", DiagnosticError = error };
+            return new() { Disposition = PrintSubmissionDisposition.PreflightRejected, SafeCode = "printer_request_invalid", DiagnosticError = error };
         }
 
         if (response is null)
@@ -75,7 +75,7 @@ internal sealed class PrinterWorkerClient : IPrinterClient
         }
         if (response.Status == "preflight_rejected")
         {
-            return new() { Disposition = PrintSubmissionDisposition.Rejected, SafeCode = response.SafeCode, DiagnosticError = OutcomeError(response) };
+            return new() { Disposition = PrintSubmissionDisposition.PreflightRejected, SafeCode = response.SafeCode, DiagnosticError = OutcomeError(response) };
         }
         return new() { Disposition = PrintSubmissionDisposition.Unknown, SafeCode = response.SafeCode, DiagnosticError = OutcomeError(response) };
     }
@@ -182,7 +182,7 @@ internal sealed class PrinterWorkerClient : IPrinterClient
             }
             catch (Exception error)
             {
-                diagnostics.Record("printer_worker_input_close_failed", requestId: request.RequestId, exception: error);
+                diagnostics.Record("printer_worker_input_close_failed", correlation: request.RequestId, error: error);
             }
         }
 
@@ -218,7 +218,7 @@ internal sealed class PrinterWorkerClient : IPrinterClient
         }
         catch (Exception error) when (error is InvalidOperationException or Win32Exception)
         {
-            diagnostics.Record("printer_worker_termination_failed", requestId: requestId, exception: error);
+            diagnostics.Record("printer_worker_termination_failed", correlation: requestId, error: error);
         }
         try
         {
@@ -226,7 +226,7 @@ internal sealed class PrinterWorkerClient : IPrinterClient
         }
         catch (Exception error)
         {
-            diagnostics.Record("printer_worker_exit_wait_failed", requestId: requestId, exception: error);
+            diagnostics.Record("printer_worker_exit_wait_failed", correlation: requestId, error: error);
         }
     }
 
@@ -235,8 +235,8 @@ internal sealed class PrinterWorkerClient : IPrinterClient
         _ = task.ContinueWith(
             completed => diagnostics.Record(
                 "printer_worker_io_after_termination_failed",
-                requestId: requestId,
-                exception: completed.Exception),
+                correlation: requestId,
+                error: completed.Exception),
             CancellationToken.None,
             TaskContinuationOptions.NotOnRanToCompletion
                 | TaskContinuationOptions.NotOnCanceled

@@ -95,7 +95,7 @@ internal static class PrinterWorkerHost
         {
             return "accepted";
         }
-        if (disposition == PrintSubmissionDisposition.Rejected)
+        if (disposition == PrintSubmissionDisposition.PreflightRejected)
         {
             return "preflight_rejected";
         }

@@ -26,18 +26,18 @@ internal sealed class WindowsPrinterService
         var inventory = DiscoverInstalledPrinters();
         if (!inventory.IsAvailable)
         {
-            return new() { Disposition = PrintSubmissionDisposition.Rejected, SafeCode = inventory.SafeCode };
+            return new() { Disposition = PrintSubmissionDisposition.PreflightRejected, SafeCode = inventory.SafeCode };
         }
         if (string.IsNullOrWhiteSpace(printerName)
             || printerName.Trim().Length > 100
             || !inventory.Printers.Contains(printerName, StringComparer.OrdinalIgnoreCase))
         {
-            return new() { Disposition = PrintSubmissionDisposition.Rejected, SafeCode = "printer_not_available" };
+            return new() { Disposition = PrintSubmissionDisposition.PreflightRejected, SafeCode = "printer_not_available" };
         }
 
         if (paperWidthMm != 58 && paperWidthMm != 80)
         {
-            return new() { Disposition = PrintSubmissionDisposition.Rejected, SafeCode = "paper_width_invalid" };
+            return new() { Disposition = PrintSubmissionDisposition.PreflightRejected, SafeCode = "paper_width_invalid" };
         }
         IList<ReceiptLayoutLine> lines;
         try
@@ -46,7 +46,7 @@ internal sealed class WindowsPrinterService
         }
         catch (InvalidReceiptException error)
         {
-            return new() { Disposition = PrintSubmissionDisposition.Rejected, SafeCode = "receipt_invalid", DiagnosticError = error };
+            return new() { Disposition = PrintSubmissionDisposition.PreflightRejected, SafeCode = "receipt_invalid", DiagnosticError = error };
         }
         var lineIndex = 0;
         using var printDocument = new PrintDocument();
@@ -55,7 +55,7 @@ internal sealed class WindowsPrinterService
         printDocument.PrinterSettings.PrinterName = printerName;
         if (!printDocument.PrinterSettings.IsValid)
         {
-            return new() { Disposition = PrintSubmissionDisposition.Rejected, SafeCode = "printer_driver_invalid" };
+            return new() { Disposition = PrintSubmissionDisposition.PreflightRejected, SafeCode = "printer_driver_invalid" };
         }
         var paperWidth = paperWidthMm == 58 ? 228 : 315;
         // Size the paper to the actual laid-out content. Thermal rolls are
@@ -87,7 +87,8 @@ internal sealed class WindowsPrinterService
 
     private static void RenderPage(PrintPageEventArgs args, IList<ReceiptLayoutLine> lines, ref int lineIndex)
     {
-        var bounds = ContentBounds(args.PageSettings.PrintableArea.Size, args.PageSettings.Margins);
+        var printable = args.PageSettings.PrintableArea.Size;
+        var bounds = ContentBounds(printable.IsEmpty ? args.PageBounds.Size : printable, args.PageSettings.Margins);
         args.HasMorePages = RenderReceiptPage(args.Graphics, bounds, lines, ref lineIndex);
     }
 
