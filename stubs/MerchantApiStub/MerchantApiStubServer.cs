@@ -281,6 +281,9 @@ public sealed class MerchantApiStubServer : IDisposable
             RevokeSessions();
             return Plain(new StubResult());
         }
+        if (c.Is("POST", @"/stub/print-attempts/(\d+)/unknown"))
+            return Plain(MarkUnknown(attempts.FirstOrDefault(a => a.Id == c.Id(1)) ?? throw Fail(404, 40464, "print attempt not found")));
+        if (c.Is("POST", @"/stub/orders/(\d+)/print-unknown")) return Plain(MarkUnknown(OrderAttempt(Order(c.Id(1)), c.Read<StubPrintUnknownRequest>().DeviceId)));
         if (c.Is("GET", "/stub/state")) return new Reply { Body = StateJson() };
         throw Fail(404, 40400, "no such stand-in call: " + c.Method + " " + c.Path);
     }
@@ -324,7 +327,7 @@ public sealed class MerchantApiStubServer : IDisposable
             Flags(order);
             orders.Add(order);
             AddEvent(order, "new_order", true);
-            if (protocol == "intent_v1") AddIntent(id, "front_receipt", null, sessions.Where(x => !x.Revoked).OrderByDescending(x => x.Id).FirstOrDefault()?.DeviceId);
+            if (protocol == "intent_v1") AddIntent(id, "front_receipt", null, LiveDevice());
             if (automation.AutoAcceptPaidOrders)
             {
                 Change(order, "accepted");
@@ -593,17 +596,43 @@ public sealed class MerchantApiStubServer : IDisposable
         {
             if (intent.State == "cancelled") throw Stopped(intent);
             if (intent.State != "pending") throw Fail(409, 40924, "intent is " + intent.State);
-            current = new StubAttempt
-            {
-                Id = Next("attempt"), IntentId = intent.Id, DeviceId = r.DeviceId, ClaimToken = r.ClaimToken, ClaimEpoch = attempts.Count(a => a.IntentId == intent.Id) + 1,
-                State = "claimed", LeaseExpiresAt = Iso(DateTime.UtcNow + PrintLease)
-            };
-            attempts.Add(current);
-            intent.State = "claimed";
-            intent.DeviceId = r.DeviceId;
+            current = NewAttempt(intent, r.DeviceId, r.ClaimToken);
         }
         return Ok(new ClaimPrintIntentResult { AttemptId = current.Id, ClaimEpoch = current.ClaimEpoch, LeaseExpiresAt = current.LeaseExpiresAt, State = "claimed" });
     }
+
+    private StubAttempt NewAttempt(StubIntent intent, string device, string token)
+    {
+        var a = new StubAttempt
+        {
+            Id = Next("attempt"), IntentId = intent.Id, DeviceId = device, ClaimToken = token, ClaimEpoch = attempts.Count(x => x.IntentId == intent.Id) + 1,
+            State = "claimed", LeaseExpiresAt = Iso(DateTime.UtcNow + PrintLease)
+        };
+        attempts.Add(a);
+        intent.State = "claimed";
+        intent.DeviceId = device;
+        return a;
+    }
+
+    private StubAttempt OrderAttempt(MerchantOrder order, string device)
+    {
+        device = device ?? LiveDevice() ?? throw Fail(422, 42200, "device_id is required");
+        StubIntent intent = intents.LastOrDefault(i => i.OrderId == order.Id && (i.DeviceId == null || i.DeviceId == device)
+            && (i.State == "pending" || i.State == "claimed" || i.State == "output_started")) ?? AddIntent(order.Id, "front_receipt", null, device);
+        return intent.State == "pending" ? NewAttempt(intent, device, Guid.NewGuid().ToString()) : attempts.Last(a => a.IntentId == intent.Id);
+    }
+
+    private StubResult MarkUnknown(StubAttempt a)
+    {
+        if (a.State != "claimed" && a.State != "output_started") throw Fail(409, 40922, "print attempt is " + a.State);
+        StubIntent intent = Intent(a.IntentId);
+        a.State = intent.State = "unknown";
+        a.OutputStartedAt ??= Iso(DateTime.UtcNow);
+        a.UnknownAt = a.ResolvedAt = Iso(DateTime.UtcNow);
+        return new StubResult { OrderId = intent.OrderId, IntentId = intent.Id, AttemptId = a.Id, Status = a.State };
+    }
+
+    private string LiveDevice() => sessions.Where(x => !x.Revoked).OrderByDescending(x => x.Id).FirstOrDefault()?.DeviceId;
 
     private StubAttempt Fenced(long intentId, long attemptId, string token, long epoch)
     {
@@ -640,6 +669,7 @@ public sealed class MerchantApiStubServer : IDisposable
 
     private Reply Report(StubAttempt a, ReportPrintAttemptRequest r)
     {
+        a.ResultReports++;
         if (a.State == r.Result) return Ok(new ReportPrintAttemptResult { AttemptId = a.Id, State = a.State, IdempotentReplay = true });
         bool allowed = r.Result == "failed_preflight" ? a.State == "claimed" || a.State == "output_started"
             : (r.Result == "submitted" || r.Result == "unknown") && a.State == "output_started";
@@ -793,7 +823,7 @@ public sealed class MerchantApiStubServer : IDisposable
             Event = new MerchantOrderEventEnvelope
             {
                 Id = id, EventId = "evt-" + id + "-" + type.Replace('_', '-'), EventType = type, OrderId = order.Id, OrderVersion = versions[order.Id],
-                OccurredAt = Iso(DateTime.UtcNow), RequiresAttention = attention
+                OccurredAt = type == "new_order" ? order.PaidAt : Iso(DateTime.UtcNow), RequiresAttention = attention
             }
         });
     }

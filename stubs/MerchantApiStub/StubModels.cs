@@ -76,6 +76,7 @@ public sealed class StubAttempt
     [DataMember(Name = "resolution_outcome")] public string ResolutionOutcome { get; set; }
     [DataMember(Name = "replacement_intent_id")] public long? ReplacementIntentId { get; set; }
     [DataMember(Name = "document_hash")] public string DocumentHash { get; set; }
+    [DataMember(Name = "result_reports")] public int ResultReports { get; set; }
     public bool Recovered;
 }
 
@@ -156,12 +157,20 @@ public sealed class StubProtocolRequest
 }
 
 [DataContract]
+public sealed class StubPrintUnknownRequest
+{
+    [DataMember(Name = "device_id")] public string DeviceId { get; set; }
+}
+
+[DataContract]
 public sealed class StubResult
 {
     [DataMember(Name = "ok")] public bool Ok { get; set; } = true;
     [DataMember(Name = "order_id", EmitDefaultValue = false)] public long OrderId { get; set; }
     [DataMember(Name = "user_id", EmitDefaultValue = false)] public long UserId { get; set; }
     [DataMember(Name = "status", EmitDefaultValue = false)] public string Status { get; set; }
+    [DataMember(Name = "intent_id", EmitDefaultValue = false)] public long IntentId { get; set; }
+    [DataMember(Name = "attempt_id", EmitDefaultValue = false)] public long AttemptId { get; set; }
 }
 
 [DataContract]

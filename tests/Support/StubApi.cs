@@ -63,6 +63,9 @@ internal sealed class StubApi : IDisposable
     public Task CancelAsync(long orderId) => PostAsync("/stub/orders/" + orderId + "/cancel", "{}");
     public Task SetProtocolAsync(string mode) => PostAsync("/stub/protocol", JsonCodec.SerializeToString(new StubProtocolRequest { Mode = mode }));
     public Task RevokeSessionsAsync() => PostAsync("/stub/sessions/revoke", "{}");
+    public Task<StubResult> MarkAttemptUnknownAsync(long attemptId) => PostAsync("/stub/print-attempts/" + attemptId + "/unknown", "{}");
+    public Task<StubResult> MarkOrderPrintUnknownAsync(long orderId, string deviceId = DeviceId) =>
+        PostAsync("/stub/orders/" + orderId + "/print-unknown", JsonCodec.SerializeToString(new StubPrintUnknownRequest { DeviceId = deviceId }));
 
     public async Task<StubState> StateAsync() =>
         JsonCodec.Deserialize<StubState>(await Http.GetByteArrayAsync(new Uri(BaseUri, "stub/state")));

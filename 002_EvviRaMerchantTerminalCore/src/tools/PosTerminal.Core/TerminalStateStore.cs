@@ -349,7 +349,7 @@ namespace EvviRa.MerchantTerminal.Persistence
             }
         }
 
-        public bool NeedsOperatorDecision { get { return false; } }
+        public bool NeedsOperatorDecision { get { return State == "unknown" && OutputStartedEvidence && PendingResolution == null; } }
 
         public bool IsUnresolved
         {
