@@ -146,6 +146,172 @@ public sealed partial class TerminalController : IDisposable
     public bool HasPendingMerchantOpening => opening.HasPending;
     public bool RecoveredMerchantOpeningOnLastRead => opening.RecoveredOnLastRead;
 
+    private sealed class ActionLease : IDisposable
+    {
+        private readonly TerminalController owner;
+        private readonly CancellationTokenSource linked;
+        private int released;
+
+        internal ActionLease(TerminalController owner, CancellationTokenSource linked)
+        {
+            this.owner = owner;
+            this.linked = linked;
+        }
+
+        public CancellationToken Token => linked.Token;
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref released, 1) != 0)
+            {
+                return;
+            }
+            linked.Dispose();
+            lock (owner.lifecycleGate)
+            {
+                if (--owner.activeActions == 0)
+                {
+                    owner.actionsIdle.Set();
+                }
+            }
+        }
+    }
+
+    private ActionLease EnterAction(CancellationToken cancellationToken)
+    {
+        lock (lifecycleGate)
+        {
+            ThrowIfDisposedLocked();
+            if (sessionActions.IsCancellationRequested)
+            {
+                throw new OperationCanceledException("登录状态正在变化，请稍后重试");
+            }
+            cancellationToken.ThrowIfCancellationRequested();
+            var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, sessionActions.Token, shutdown.Token);
+            if (activeActions++ == 0)
+            {
+                actionsIdle.Reset();
+            }
+            return new ActionLease(this, linked);
+        }
+    }
+
+    private async Task<bool> CancelAndDrainSessionActionsAsync()
+    {
+        CancellationTokenSource cancelling;
+        lock (lifecycleGate)
+        {
+            sessionActionsEnabled = false;
+            cancelling = sessionActions;
+        }
+        cancelling.Cancel();
+        return await Task.Run(() => actionsIdle.Wait(TimeSpan.FromSeconds(30))).ConfigureAwait(false);
+    }
+
+    private void EnableSessionActions()
+    {
+        lock (lifecycleGate)
+        {
+            ThrowIfDisposedLocked();
+            if (sessionActions.IsCancellationRequested)
+            {
+                sessionActions = new CancellationTokenSource();
+            }
+            sessionActionsEnabled = true;
+        }
+    }
+
+    private static T Clone<T>(T value) =>
+        EvviRa.MerchantTerminal.Serialization.JsonCodec.Deserialize<T>(EvviRa.MerchantTerminal.Serialization.JsonCodec.Serialize(value));
+
+    private static bool TryParseStrictUtc(string value, out DateTimeOffset parsed) => StrictUtcTimestamp.TryParse(value, out parsed);
+
+    private void SaveStateLocked() => stateStore.Save(state);
+
+    private void RaiseState() => SafeRaise(() => StateChanged?.Invoke(StateSnapshot));
+
+    private void RaiseConnection() => SafeRaise(() => ConnectionChanged?.Invoke(connection.Snapshot));
+
+    private void RaiseOrders() => SafeRaise(() => OrdersChanged?.Invoke(OrdersSnapshot));
+
+    private void RaiseAuthenticationRequired(string? recoveryMessage) => SafeRaise(() => AuthenticationRequired?.Invoke(recoveryMessage));
+
+    private void SafeRaise(Action raise)
+    {
+        try
+        {
+            raise();
+        }
+        catch (Exception error)
+        {
+            diagnostics.Record("event_handler_failed", 0, 0, null, 0, error);
+        }
+    }
+
+    private void ThrowIfDisposed()
+    {
+        lock (lifecycleGate)
+        {
+            ThrowIfDisposedLocked();
+        }
+    }
+
+    private void ThrowIfDisposedLocked()
+    {
+        if (disposed)
+        {
+            throw new ObjectDisposedException(nameof(TerminalController));
+        }
+    }
+
+    private void ValidateMerchantScopeSwitch(long merchantId)
+    {
+        if (merchantId <= 0)
+        {
+            throw new InvalidOperationException("登录账号没有可用门店，请重新扫码登录");
+        }
+        lock (stateGate)
+        {
+            if (state.MerchantId > 0 && state.MerchantId != merchantId && state.HasUnresolvedMerchantWork)
+            {
+                throw new InvalidOperationException("本机还有其他门店未处理完的订单提醒或打印记录，请先用原门店账号登录处理后再切换门店");
+            }
+        }
+    }
+
+    private void EnsureMerchantScope(long merchantId)
+    {
+        lock (stateGate)
+        {
+            ValidateMerchantScopeSwitch(merchantId);
+            if (state.MerchantId == merchantId)
+            {
+                return;
+            }
+            var next = state.MerchantId == 0 ? Clone(state) : new LocalClientState { Settings = Clone(state.Settings) };
+            next.MerchantId = merchantId;
+            stateStore.Save(next);
+            state = next;
+        }
+        RaiseState();
+    }
+
+    private void RequireMerchantSettingsCapability()
+    {
+        if (!CanManageMerchantSettings)
+        {
+            throw new InvalidOperationException("当前账号不能修改门店设置；请老板或店长登录后处理");
+        }
+    }
+
+    private void RequireUnknownPrintResolutionCapability()
+    {
+        if (!CanResolveUnknownPrint)
+        {
+            throw new InvalidOperationException("当前账号不能确认打印结果；请老板或店长登录后处理");
+        }
+    }
+
     public void Start()
     {
         ThrowIfDisposed();

@@ -214,6 +214,23 @@ public sealed partial class TerminalController : IDisposable {
         IngestLegacyPaidOrders(activeOrders);
     }
 
+    private void SetOrderListIssue(string? message) {
+        lock (ordersGate) {
+            if (orderListIssue == message)
+                return;
+            orderListIssue = message;
+        }
+        RaiseOrders();
+    }
+
+    private static DateTimeOffset ParseSortTime(string createdAt) {
+        try {
+            return BusinessTime.ParseInstant(createdAt);
+        } catch (FormatException) {
+            return DateTimeOffset.MinValue;
+        }
+    }
+
     public async Task LogoutAsync(CancellationToken cancellationToken) {
         await EndInteractiveSessionAsync(cancellationToken).ConfigureAwait(false);
     }
@@ -240,6 +257,19 @@ public sealed partial class TerminalController : IDisposable {
         } finally {
             sessionTransitionGate.Release();
         }
+    }
+
+    private void CompleteLocalSessionEnd(ApiException? accessFailure) {
+        api.Logout();
+        lock (ordersGate) {
+            orders = new List<MerchantOrder>();
+            activeOrdersForPrinting = new List<MerchantOrder>();
+            orderListIssue = printProtocolIssue = merchantUnknownPrintIssue = manualPrintOwnerIssue = null;
+        }
+        connection.MarkLoginRequired();
+        RaiseOrders();
+        RaiseConnection();
+        RaiseAuthenticationRequired(accessFailure?.AuthenticationRecoveryMessage);
     }
 
     public void Dispose() {
@@ -380,6 +410,24 @@ public sealed partial class TerminalController : IDisposable {
         }
     }
 
+    private async Task<bool> SyncEventPageAsync(CancellationToken cancellationToken) {
+        long? afterId;
+        lock (stateGate)
+            afterId = state.EventFeedInitialized ? state.EventCursor : null;
+        var page = await api.GetOrderEventsAsync(afterId, cancellationToken).ConfigureAwait(false);
+        EventIngestResult result;
+        lock (stateGate) {
+            result = EventProcessor.IngestPage(state, page, DateTimeOffset.UtcNow);
+            stateStore.Save(result.State);
+            state = result.State;
+        }
+        if (result.SessionEvents.Count > 0) {
+            RaiseState();
+            SafeRaise(() => EventsReceived?.Invoke(result.SessionEvents));
+        }
+        return result.SessionEvents.Count > 0 || page.HasMore;
+    }
+
     private async Task DelayAfterEventFailureAsync(
         string safeCode, int statusCode, CancellationToken cancellationToken) {
         TimeSpan delay = connection.MarkFailure(safeCode);
@@ -425,6 +473,31 @@ public sealed partial class TerminalController : IDisposable {
         }
     }
 
+    private async Task FlushDeliveryAcksAsync(CancellationToken cancellationToken) {
+        while (true) {
+            List<PendingDeliveryAck> batch;
+            lock (stateGate)
+                batch = state.PendingDeliveryAcks.Take(MaximumAckBatch).ToList();
+            if (batch.Count == 0)
+                return;
+            var sent = new List<PendingDeliveryAck>();
+            try {
+                foreach (var ack in batch) {
+                    await api.AcknowledgeEventAsync(ack.EventId, deviceId, ack.Status, cancellationToken)
+                        .ConfigureAwait(false);
+                    sent.Add(ack);
+                }
+            } finally {
+                if (sent.Count > 0)
+                    lock (stateGate) {
+                        foreach (var ack in sent)
+                            EventProcessor.CompleteDeliveryAck(state, ack.EventRowId, ack.Status);
+                        SaveStateLocked();
+                    }
+            }
+        }
+    }
+
     private async Task RunAutomaticPrintLoopAsync(CancellationToken cancellationToken) {
         while (!cancellationToken.IsCancellationRequested) {
             try {
@@ -467,5 +540,20 @@ public sealed partial class TerminalController : IDisposable {
     private async Task<bool> SyncLegacyPaidOrdersAsync(CancellationToken cancellationToken) {
         var active = await api.GetTerminalActiveOrdersAsync(cancellationToken).ConfigureAwait(false);
         return IngestLegacyPaidOrders(active) > 0;
+    }
+
+    private int IngestLegacyPaidOrders(IList<MerchantOrder> activeOrders) {
+        int added;
+        lock (stateGate) {
+            var next = Clone(state);
+            var now = DateTimeOffset.UtcNow;
+            added = activeOrders.Count(order => EventProcessor.IngestLegacyPaidOrder(next, order, now));
+            if (added == 0)
+                return 0;
+            stateStore.Save(next);
+            state = next;
+        }
+        RaiseState();
+        return added;
     }
 }
