@@ -493,7 +493,7 @@ public sealed class SettingsForm : Form
             {
                 printResult.Text = "Windows 打印队列已接收测试小票";
             }
-            else if (result.Disposition == PrintSubmissionDisposition.Failed)
+            else if (result.Disposition == PrintSubmissionDisposition.PreflightRejected)
             {
                 printResult.Text = "打印机不可用，请检查连接、驱动和 Print Spooler 服务";
             }

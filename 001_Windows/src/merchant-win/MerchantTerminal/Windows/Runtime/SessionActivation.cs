@@ -19,18 +19,24 @@ namespace EvviRa.MerchantTerminal.Windows.Runtime
             mutex = new System.Threading.Mutex(true,"Local\\JalriRio-93261f1f244a46f19543c43ad03a2029",out ownsMutex);
         }
         public bool IsPrimary { get { return ownsMutex; } }
-        public static int ActivationMessage { get; } = RegisterWindowMessage(
+        public static int ActivationMessage { get; } = Register(
             "JalriRio.Activate.93261f1f244a46f19543c43ad03a2029");
 
         public void SignalPrimary()
         {
-            PostMessage(new IntPtr(HwndBroadcast),ActivationMessage,IntPtr.Zero,IntPtr.Zero);
+            try{PostMessage(new IntPtr(HwndBroadcast),ActivationMessage,IntPtr.Zero,IntPtr.Zero);}
+            catch(DllNotFoundException){}catch(EntryPointNotFoundException){}
         }
 
         public void Dispose()
         {
             if(ownsMutex)mutex.ReleaseMutex();
             mutex.Dispose();
+        }
+        static int Register(string message)
+        {
+            try{return RegisterWindowMessage(message);}
+            catch(DllNotFoundException){return 0;}catch(EntryPointNotFoundException){return 0;}
         }
         [DllImport("user32.dll",CharSet=CharSet.Unicode)]
         static extern int RegisterWindowMessage(string message);

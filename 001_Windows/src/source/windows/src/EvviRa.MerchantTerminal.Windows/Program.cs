@@ -65,7 +65,7 @@ internal static class Program
             CheckCertificateRevocationList = true,
             UseCookies = false
         };
-        var api = new MerchantApiClient(new Uri("https://api.terminal-service.example"), handler, tokenStore, new EndpointCatalog());
+        var api = new MerchantApiClient(new Uri(Environment.GetEnvironmentVariable("EVVIRA_API_BASE_URL") ?? "https://api.terminal-service.example"), handler, tokenStore, new EndpointCatalog());
         var diagnosticLifetime = new CancellationTokenSource();
         var diagnosticDelivery = Task.Run(async () =>
         {
