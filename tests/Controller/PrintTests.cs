@@ -35,10 +35,9 @@ public class PrintTests
         long orderId = await h.Stub.PlaceOrderAsync();
         var intent = await PrintedIntentAsync(h, i => i.OrderId == orderId);
         var attempt = Assert.Single((await h.Stub.StateAsync()).Attempts, a => a.IntentId == intent.Id);
-        Assert.Equal("submitted", attempt.State);
-        var local = Assert.Single(h.Controller.StateSnapshot.PrintAttempts, a => a.IntentId == intent.Id);
-        Assert.Equal("submitted", local.State);
-        Assert.False(local.ServerResultPending);
+        Assert.Equal(("submitted", 1), (attempt.State, attempt.ResultReports));
+        await TerminalHarness.WaitUntilAsync(() => Task.FromResult(h.Controller.StateSnapshot.PrintAttempts.Any(a => a.IntentId == intent.Id && a.State == "submitted" && !a.ServerResultPending)), 30);
+        Assert.Single(h.Controller.StateSnapshot.PrintAttempts, a => a.IntentId == intent.Id);
         await TerminalHarness.WaitUntilAsync(() => Task.FromResult(PdfCount() > pdfs), 30);
     }
 
