@@ -58,14 +58,10 @@ internal sealed class StubApi : IDisposable
             PackagingFee = 100, DeliveryFee = 300, Address = "上海市徐汇区漕溪北路88号", CustomerName = "张三", CustomerPhone = "13800000000"
         }))).OrderId;
 
-    public Task UrgeAsync(long orderId) => PostAsync("/stub/orders/" + orderId + "/urge", "{}");
-    public Task RequestCancelAsync(long orderId) => PostAsync("/stub/orders/" + orderId + "/cancel-request", "{}");
-    public Task CancelAsync(long orderId) => PostAsync("/stub/orders/" + orderId + "/cancel", "{}");
     public Task SetProtocolAsync(string mode) => PostAsync("/stub/protocol", JsonCodec.SerializeToString(new StubProtocolRequest { Mode = mode }));
     public Task RevokeSessionsAsync() => PostAsync("/stub/sessions/revoke", "{}");
-    public Task<StubResult> MarkAttemptUnknownAsync(long attemptId) => PostAsync("/stub/print-attempts/" + attemptId + "/unknown", "{}");
-    public Task<StubResult> MarkOrderPrintUnknownAsync(long orderId, string deviceId = DeviceId) =>
-        PostAsync("/stub/orders/" + orderId + "/print-unknown", JsonCodec.SerializeToString(new StubPrintUnknownRequest { DeviceId = deviceId }));
+    public Task<StubResult> MarkOrderPrintUnknownAsync(long orderId) =>
+        PostAsync("/stub/orders/" + orderId + "/print-unknown", JsonCodec.SerializeToString(new StubPrintUnknownRequest { DeviceId = DeviceId }));
 
     public async Task<StubState> StateAsync() =>
         JsonCodec.Deserialize<StubState>(await Http.GetByteArrayAsync(new Uri(BaseUri, "stub/state")));

@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Windows.Forms;
-using EvviRa.MerchantTerminal.Contracts;
 using EvviRa.MerchantTerminal.Persistence;
 using EvviRa.MerchantTerminal.Printing;
 using EvviRa.MerchantTerminal.Windows.Printing;
@@ -129,14 +128,7 @@ public class MainFormTests
         {
             await h.Stub.SetProtocolAsync("intent_v1");
             await h.LoginAsync();
-            h.Stub.Server.PrintLease = TimeSpan.FromSeconds(3);
-            long orderId = await h.Stub.PlaceOrderAsync();
-            long intentId = (await h.Stub.StateAsync()).Intents.Single(i => i.OrderId == orderId).Id;
-            string token = Guid.NewGuid().ToString();
-            var claim = await h.Stub.Api.ClaimPrintIntentAsync(intentId, new ClaimPrintIntentRequest { ClaimToken = token, ExecutorKind = "windows_spooler", DeviceId = StubApi.DeviceId }, None);
-            await h.Stub.Api.StartPrintAttemptAsync(intentId, claim.AttemptId, new StartPrintAttemptRequest { ClaimToken = token, ClaimEpoch = claim.ClaimEpoch }, None);
-            h.Stub.Server.PrintLease = TimeSpan.FromMinutes(2);
-            return claim.AttemptId;
+            return (await h.Stub.MarkOrderPrintUnknownAsync(await h.Stub.PlaceOrderAsync())).AttemptId;
         });
         using var form = Open(h);
         Until(() => Shows(form, "出纸结果未知") && Button(form, "已出纸").Enabled, 60);
@@ -191,5 +183,6 @@ public class MainFormTests
         Assert.Contains("ReceiptPDF", (await client.DiscoverInstalledPrintersAsync(None)).Printers);
         var result = await client.SubmitAsync("ReceiptPDF", 58, ReceiptComposer.TestDocument(58), "EvviRa Test Print", None);
         Assert.Equal(PrintSubmissionDisposition.Accepted, result.Disposition);
+        Assert.Equal(PrintSubmissionDisposition.PreflightRejected, (await client.SubmitAsync("NoSuchPrinter", 58, ReceiptComposer.TestDocument(58), "EvviRa Test Print", None)).Disposition);
     }
 }

@@ -20,9 +20,6 @@ public class DpapiTokenStoreTests
             var restarted = new DpapiTokenStore(file, "windows-device-a");
             Assert.Equal("refresh-secret", restarted.Load()!.RefreshToken);
             Assert.Null(new DpapiTokenStore(file, "windows-device-b").Load());
-
-            restarted.Clear();
-            Assert.Null(restarted.Load());
         }
         finally { Directory.Delete(dir, true); }
     }

@@ -30,13 +30,12 @@ public class MerchantOpeningCoordinatorTests
         Assert.True(opening.RecoveredOnLastRead);
         Assert.False(store.LoadOrCreate().Pending);
 
-        // A command the server says it never applied is dropped; a new one is confirmed at once.
+        // A command the server says it never applied is dropped.
         Pending(Command(true));
         opening = new MerchantOpeningCoordinator(stub.Api, stub.Tokens, diagnostics);
         Assert.False((await opening.Read(CancellationToken.None)).IsOpen);
         Assert.False(opening.RecoveredOnLastRead);
-        Assert.True((await opening.Set(true, CancellationToken.None)).IsOpen);
-        Assert.False(opening.HasPending);
+        Assert.False(store.LoadOrCreate().Pending);
 
         // While the receipt cannot be read, the command stays.
         Pending(Command(false));

@@ -104,7 +104,6 @@ public sealed class MainForm : Form
         moreMenu.Items.Add("退出登录", null, async (_, _) => await RunAsync(notice, async token =>
         {
             await controller.LogoutAsync(token);
-            ShowLogin(null);
             return null;
         }));
         moreButton.Click += (_, _) => moreMenu.Show(moreButton, new Point(0, moreButton.Height));
@@ -211,7 +210,7 @@ public sealed class MainForm : Form
     private void OnEventsReceived(IList<MerchantOrderEventEnvelope> events) => Ui(async () =>
     {
         RenderAll();
-        Announce(false);
+        if (events.Any(item => item.RequiresAttention)) Announce(false);
         try { await controller.AcknowledgeDisplayedAsync(events, lifetime.Token); }
         catch (Exception error) { if (!lifetime.IsCancellationRequested) diagnostics.Record("displayed_ack_deferred", 0, 0, null, 0, error); }
     });
@@ -285,9 +284,8 @@ public sealed class MainForm : Form
 
     private void RenderOrders(IList<MerchantOrder> orders)
     {
-        if (showingLogin) return;
         var pending = controller.StateSnapshot.PendingAttention ?? new List<PendingAttentionItem>();
-        var rows = orders.Where(order => order is not null && order.Id > 0).GroupBy(order => order.Id).Select(group => group.First()).ToList();
+        var rows = orders.Where(order => order.Id > 0).ToList();
         var cells = rows.ToDictionary(order => order.Id, order => new[]
         {
             order.PickupCode ?? string.Empty,
@@ -485,7 +483,7 @@ public sealed class MainForm : Form
         var current = decision;
         if (current is null) return;
         printedButton.Enabled = notPrintedButton.Enabled = false;
-        await RunAsync(decisionLabel, async token =>
+        await RunAsync(notice, async token =>
         {
             switch (current)
             {
@@ -503,9 +501,9 @@ public sealed class MainForm : Form
                     await controller.ResolveMerchantUnknownPrintAsync(item.AttemptId, paperWasPrinted, token);
                     break;
             }
-            RenderAll();
             return null;
         });
+        RenderAll();
     }
 
     private async Task LoadOpeningAsync(bool? open)
