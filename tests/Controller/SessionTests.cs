@@ -25,7 +25,7 @@ public class SessionTests
         await h.LoginAsync();
         long orderId = await h.Stub.PlaceOrderAsync();
         Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(20000)));
-        var events = received.Task.Result;
+        var events = await received.Task;
         Assert.Contains(events, item => item.OrderId == orderId && item.EventType == "new_order");
         Assert.Contains(h.Controller.StateSnapshot.PendingAttention, item => item.OrderId == orderId);
 
@@ -75,7 +75,7 @@ public class SessionTests
         await h.LoginAsync();
         await h.Stub.RevokeSessionsAsync();
         Assert.Same(reason.Task, await Task.WhenAny(reason.Task, Task.Delay(20000)));
-        Assert.False(string.IsNullOrEmpty(reason.Task.Result));
+        Assert.False(string.IsNullOrEmpty(await reason.Task));
         Assert.False(h.Controller.IsLoggedIn);
     }
 }

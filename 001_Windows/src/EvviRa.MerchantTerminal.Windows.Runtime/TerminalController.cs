@@ -563,17 +563,11 @@ public sealed partial class TerminalController : IDisposable
             }
             SetPrintIssue(ref printProtocolIssue, issue);
             var ownerUserId = tokenStore.Load()?.UserId ?? 0;
-            var ownerIssue = (string?)null;
-            foreach (var request in StateSnapshot.PendingManualPrintRequests.Where(item => !item.IsDurablyTerminal).ToList())
+            foreach (var request in StateSnapshot.PendingManualPrintRequests.Where(item => !item.IsDurablyTerminal && item.OwnerUserId == ownerUserId).ToList())
             {
-                if (request.OwnerUserId != ownerUserId)
-                {
-                    ownerIssue = ManualPrintOwnerMismatchMessage;
-                    continue;
-                }
                 await SettleManualPrintRequestAsync(request, cancellationToken).ConfigureAwait(false);
             }
-            SetPrintIssue(ref manualPrintOwnerIssue, ownerIssue);
+            SetPrintIssue(ref manualPrintOwnerIssue, HasManualPrintOwnershipConflict(ownerUserId) ? ManualPrintOwnerMismatchMessage : null);
             pendingResolutions = StateSnapshot.PrintAttempts.Where(item => item.ProtocolVersion == 2 && item.PendingResolution is not null).ToList();
         }
         catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
@@ -720,24 +714,31 @@ public sealed partial class TerminalController : IDisposable
             throw new InvalidOperationException("请先在设置中选择打印机");
         }
         var document = ReceiptComposer.OrderDocument(order);
-        var localIdentity = "legacy:" + eventKey;
         PrintAttempt Checkpoint(Func<LocalClientState, PrintAttempt> change, string failureSafeCode)
         {
             lock (stateGate)
             {
                 var next = Clone(state);
                 var attempt = change(next);
-                PersistLocalPrintStateLocked(next, order.Id, localIdentity, failureSafeCode);
+                PersistLocalPrintStateLocked(next, order.Id, attempt.LocalIdentity, failureSafeCode);
                 return Clone(attempt);
             }
         }
-        PrintAttempt Pending(LocalClientState next) => next.PrintAttempts.First(item => item.LocalIdentity == localIdentity);
-        Checkpoint(next => PrintStateMachine.BeginLocalSubmission(next, order.Id, eventKey, trigger, settings.PrinterName, settings.PaperWidthMm, ReceiptDocumentHash.Compute(document), triggerFactAtUtc, DateTimeOffset.UtcNow), "local_print_checkpoint_failed");
-        Checkpoint(next => { var attempt = Pending(next); PrintStateMachine.MarkLocalDriverSubmissionStarted(attempt, DateTimeOffset.UtcNow); return attempt; }, "local_print_checkpoint_failed");
+        var started = Checkpoint(next =>
+        {
+            var attempt = PrintStateMachine.BeginLocalSubmission(next, order.Id, eventKey, trigger, settings.PrinterName, settings.PaperWidthMm, ReceiptDocumentHash.Compute(document), triggerFactAtUtc, DateTimeOffset.UtcNow);
+            PrintStateMachine.MarkLocalDriverSubmissionStarted(attempt, DateTimeOffset.UtcNow);
+            return attempt;
+        }, "local_print_checkpoint_failed");
         RaiseState();
         var result = await printerService.SubmitAsync(settings.PrinterName, settings.PaperWidthMm, document, "EvviRa Order " + order.Id, cancellationToken).ConfigureAwait(false);
-        var completed = Checkpoint(next => { var attempt = Pending(next); PrintStateMachine.CompleteLocalSubmission(attempt, result, DateTimeOffset.UtcNow); return attempt; }, "local_print_result_checkpoint_failed");
-        diagnostics.Record(completed.SafeCode, 0, order.Id, localIdentity, 0, result.DiagnosticError);
+        var completed = Checkpoint(next =>
+        {
+            var attempt = next.PrintAttempts.First(item => item.LocalIdentity == started.LocalIdentity);
+            PrintStateMachine.CompleteLocalSubmission(attempt, result, DateTimeOffset.UtcNow);
+            return attempt;
+        }, "local_print_result_checkpoint_failed");
+        diagnostics.Record(completed.SafeCode, 0, order.Id, completed.LocalIdentity, 0, result.DiagnosticError);
         RaiseState();
         return completed;
     }
@@ -837,6 +838,10 @@ public sealed partial class TerminalController : IDisposable
         {
             var candidate = Clone(state);
             change(candidate);
+            if (Serialization.JsonCodec.SerializeToString(candidate) == Serialization.JsonCodec.SerializeToString(state))
+            {
+                return;
+            }
             stateStore.Save(candidate);
             state = candidate;
         }

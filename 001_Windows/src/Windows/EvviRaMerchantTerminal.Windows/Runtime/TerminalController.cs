@@ -266,10 +266,6 @@ public sealed partial class TerminalController : IDisposable
 
     private void ValidateMerchantScopeSwitch(long merchantId)
     {
-        if (merchantId <= 0)
-        {
-            throw new InvalidOperationException("登录账号没有可用门店，请重新扫码登录");
-        }
         lock (stateGate)
         {
             if (state.MerchantId > 0 && state.MerchantId != merchantId && state.HasUnresolvedMerchantWork)

@@ -548,7 +548,7 @@ public sealed partial class TerminalController : IDisposable {
             var next = Clone(state);
             var now = DateTimeOffset.UtcNow;
             added = activeOrders.Count(order => EventProcessor.IngestLegacyPaidOrder(next, order, now));
-            if (added == 0)
+            if (added == 0 && next.SeenEventIds.SequenceEqual(state.SeenEventIds))
                 return 0;
             stateStore.Save(next);
             state = next;
