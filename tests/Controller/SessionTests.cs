@@ -53,6 +53,20 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task UrgesAndCancellationsReachTheAttentionList()
+    {
+        using var h = new TerminalHarness();
+        await h.LoginAsync();
+        long orderId = await h.Stub.PlaceOrderAsync();
+        await h.Controller.AcceptOrderAsync(orderId, CancellationToken.None);
+        foreach (var (action, eventType) in new[] { ("urge", "order_urge"), ("cancel", "order_cancelled") })
+        {
+            await h.Stub.CustomerActsAsync(orderId, action);
+            await TerminalHarness.WaitUntilAsync(() => Task.FromResult(h.Controller.StateSnapshot.PendingAttention.Any(item => item.OrderId == orderId && item.EventType == eventType)));
+        }
+    }
+
+    [Fact]
     public async Task LogoutEndsTheSessionLocallyAndRefusesFurtherActions()
     {
         using var h = new TerminalHarness();

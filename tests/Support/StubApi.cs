@@ -59,6 +59,7 @@ internal sealed class StubApi : IDisposable
         }))).OrderId;
 
     public Task SetProtocolAsync(string mode) => PostAsync("/stub/protocol", JsonCodec.SerializeToString(new StubProtocolRequest { Mode = mode }));
+    public Task CustomerActsAsync(long orderId, string action) => PostAsync("/stub/orders/" + orderId + "/" + action, "{}");
     public Task RevokeSessionsAsync() => PostAsync("/stub/sessions/revoke", "{}");
     public Task<StubResult> MarkOrderPrintUnknownAsync(long orderId) =>
         PostAsync("/stub/orders/" + orderId + "/print-unknown", JsonCodec.SerializeToString(new StubPrintUnknownRequest { DeviceId = DeviceId }));
