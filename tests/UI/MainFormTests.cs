@@ -101,6 +101,10 @@ public class MainFormTests
         Until(() => Stub(h, s => s.Events.First(e => e.Event.OrderId == orderId).DisplayedAt.ContainsKey(StubApi.DeviceId)));
         Button(form, "确认提醒").PerformClick();
         Until(() => Stub(h, s => s.Events.First(e => e.Event.OrderId == orderId).AttentionAcked) && !Shows(form, "新订单"));
+        Run(async () => { await h.Stub.CustomerActsAsync(orderId, "cancel"); return 0; });
+        Until(() => Shows(form, "订单已取消"));
+        Button(form, "确认第一条提醒").PerformClick();
+        Until(() => Stub(h, s => s.Events.Single(e => e.Event.EventType == "order_cancelled").AttentionAcked) && !Shows(form, "订单已取消"));
     });
 
     [Fact]

@@ -26,6 +26,7 @@ public sealed class MainForm : Form
     private readonly Button openButton = CommandButton("开始营业");
     private readonly Panel attentionBar = Bar(Color.FromArgb(255, 243, 224));
     private readonly Label attentionLabel = BarLabel(false);
+    private readonly Button attentionFirstButton = CommandButton("确认第一条提醒");
     private readonly Panel decisionBar = Bar(Color.FromArgb(255, 235, 235));
     private readonly Label decisionLabel = BarLabel(false);
     private readonly Button printedButton = CommandButton("已出纸");
@@ -77,7 +78,7 @@ public sealed class MainForm : Form
         var settingsButton = CommandButton("设置");
         var moreButton = CommandButton("更多");
         top.Controls.AddRange(new Control[] { shopLabel, openLabel, openButton, settingsButton, moreButton });
-        attentionBar.Controls.AddRange(new Control[] { attentionLabel });
+        attentionBar.Controls.AddRange(new Control[] { attentionFirstButton, attentionLabel });
         decisionBar.Controls.AddRange(new Control[] { decisionLabel, printedButton, notPrintedButton });
         foreach (var (header, width) in new[] { ("取餐号", 70), ("订单号", 170), ("状态", 90), ("金额", 80), ("下单时间", 80), ("提醒", 90) })
         {
@@ -122,6 +123,7 @@ public sealed class MainForm : Form
             await controller.AcknowledgeOrderAsync(id, token);
             return await controller.GetOrderAsync(id, token);
         });
+        attentionFirstButton.Click += async (_, _) => await AcknowledgeFirstAttentionAsync();
         printButton.Click += async (_, _) => await PrintSelectedAsync();
         printedButton.Click += async (_, _) => await ResolveDecisionAsync(true);
         notPrintedButton.Click += async (_, _) => await ResolveDecisionAsync(false);
@@ -413,6 +415,20 @@ public sealed class MainForm : Form
             if (selectedOrderId == order.Id) ShowDetail(updated);
             return "已更新";
         });
+        RenderAll();
+    }
+
+    private async Task AcknowledgeFirstAttentionAsync()
+    {
+        var first = controller.StateSnapshot.PendingAttention?.FirstOrDefault();
+        if (first is null) return;
+        attentionFirstButton.Enabled = false;
+        await RunAsync(notice, async token =>
+        {
+            await controller.AcknowledgeOrderAsync(first.OrderId, token);
+            return "已确认提醒";
+        });
+        attentionFirstButton.Enabled = true;
         RenderAll();
     }
 
