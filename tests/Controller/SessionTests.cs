@@ -17,6 +17,24 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task RefusedLoginOfAnotherStoreKeepsTheSessionRunning()
+    {
+        using var h = new TerminalHarness();
+        await h.LoginAsync();
+        long orderId = await h.Stub.PlaceOrderAsync();
+        await TerminalHarness.WaitUntilAsync(() => Task.FromResult(h.Controller.StateSnapshot.PendingAttention.Any(item => item.OrderId == orderId)));
+        var otherStore = new DeviceLoginPollResult
+        {
+            Status = "consumed", SessionId = 9001, AccessToken = "other-access", RefreshToken = "other-refresh",
+            User = new AuthenticatedUser { Id = 9001, Workbenches = new List<UserWorkbench> { new UserWorkbench { MerchantId = MerchantApiStubServer.MerchantId + 1, StaffRole = "owner" } } }
+        };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => h.Controller.CompleteLoginAsync(otherStore, CancellationToken.None));
+        await h.Controller.RefreshOrdersAsync(CancellationToken.None);
+        long nextOrderId = await h.Stub.PlaceOrderAsync();
+        await TerminalHarness.WaitUntilAsync(() => Task.FromResult(h.Controller.StateSnapshot.PendingAttention.Any(item => item.OrderId == nextOrderId)));
+    }
+
+    [Fact]
     public async Task PlacedOrderReachesTheAttentionListAndItsAcksReachTheServer()
     {
         using var h = new TerminalHarness();

@@ -394,8 +394,19 @@ public sealed partial class TerminalController : IDisposable
                 diagnostics.Record("login_switch_actions_timeout", 0, 0, null, 0);
                 throw new InvalidOperationException("仍有订单或打印操作未结束，请关闭程序后重新打开");
             }
-            cancellationToken.ThrowIfCancellationRequested();
-            ValidateMerchantScopeSwitch(candidate.MerchantId);
+            try
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                ValidateMerchantScopeSwitch(candidate.MerchantId);
+            }
+            catch
+            {
+                if (IsLoggedIn)
+                {
+                    Start();
+                }
+                throw;
+            }
             api.SaveLoginResult(result);
             EnsureMerchantScope(candidate.MerchantId);
             EnableSessionActions();
