@@ -349,7 +349,7 @@ public sealed partial class TerminalController : IDisposable
 
             if (request is null)
             {
-                if (candidate.PendingManualPrintRequests.Count >= 100)
+                if (candidate.PendingManualPrintRequests.Count >= LocalClientState.MaximumPendingManualPrintRequests)
                 {
                     var removable = candidate.PendingManualPrintRequests
                         .Where(item => item.IsDurablyTerminal)
