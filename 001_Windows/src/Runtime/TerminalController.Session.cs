@@ -372,7 +372,7 @@ public sealed partial class TerminalController : IDisposable {
                         diagnostics.Record(
                             error.IsEndpointUnavailable ? "event_endpoint_fallback" : error.SafeCode,
                             (int)error.StatusCode);
-                    } catch (Contracts.InvalidEventException) {
+                    } catch (InvalidEventException) {
                         eventFallback = true;
                         var now = DateTimeOffset.UtcNow;
                         eventRetryAt = now.AddSeconds(15);

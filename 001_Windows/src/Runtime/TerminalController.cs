@@ -52,7 +52,7 @@ public sealed partial class TerminalController : IDisposable
     public event Action<ConnectionSnapshot>? ConnectionChanged;
     public event Action<IList<MerchantOrder>>? OrdersChanged;
     public event Action<LocalClientState>? StateChanged;
-    public event Action<EvviRa.MerchantTerminal.Persistence.LocalClientState>? PrintDecisionsChanged;
+    public event Action<LocalClientState>? PrintDecisionsChanged;
     public event Action<IList<MerchantOrderEventEnvelope>>? EventsReceived;
     public event Action<string?>? AuthenticationRequired;
     public bool IsLoggedIn
@@ -105,9 +105,9 @@ public sealed partial class TerminalController : IDisposable
         state = stateStore.LoadOrCreate(out var recoveredState);
         var recoveredAt = DateTimeOffset.UtcNow;
         var removedUrges = EventProcessor.RemoveExpiredOrderUrges(state, recoveredAt);
-        var interruptedPrints = EvviRa.MerchantTerminal.Printing.PrintStateMachine.SettleInterruptedLocalSubmissions(state, recoveredAt);
-        var interruptedSubmissions = EvviRa.MerchantTerminal.Printing.PrintStateMachine.RecoverInterruptedIntentAttempts(state, recoveredAt);
-        var backupSubmissionsRequireReconciliation = recoveredState ? EvviRa.MerchantTerminal.Printing.PrintStateMachine.MarkBackupReconciliationRequired(state, recoveredAt) : 0;
+        var interruptedPrints = PrintStateMachine.SettleInterruptedLocalSubmissions(state, recoveredAt);
+        var interruptedSubmissions = PrintStateMachine.RecoverInterruptedIntentAttempts(state, recoveredAt);
+        var backupSubmissionsRequireReconciliation = recoveredState ? PrintStateMachine.MarkBackupReconciliationRequired(state, recoveredAt) : 0;
         if (removedUrges > 0 || interruptedPrints > 0 || interruptedSubmissions > 0 || backupSubmissionsRequireReconciliation > 0)
         {
             stateStore.Save(state);
