@@ -385,8 +385,7 @@ public sealed partial class TerminalController : IDisposable {
                     }
                 }
                 if (eventFallback) {
-                    var received = receivedAny;
-                    receivedAny = received | await SyncLegacyPaidOrdersAsync(
+                    receivedAny |= await SyncLegacyPaidOrdersAsync(
                         cancellationToken).ConfigureAwait(false);
                 }
                 connection.MarkOnline(DateTimeOffset.UtcNow, eventFallback);
