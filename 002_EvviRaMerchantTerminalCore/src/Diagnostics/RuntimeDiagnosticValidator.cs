@@ -88,8 +88,8 @@ namespace EvviRa.MerchantTerminal.Diagnostics
 
         private static bool StrictFields(byte[] bytes)
         {
-            var topLevel = new HashSet<string> { "diagnostic_schema", "event_id", "observed_at", "client_platform", "client_version", "source_state", "operation", "page", "code", "outcome", "incident_id" };
-            var required = new HashSet<string> { "source_user_id", "observed_merchant_id", "part_index", "part_count" };
+            var stringFields = new HashSet<string> { "diagnostic_schema", "event_id", "observed_at", "client_platform", "client_version", "source_state", "operation", "page", "code", "outcome", "incident_id" };
+            var numberFields = new HashSet<string> { "source_user_id", "observed_merchant_id", "part_index", "part_count" };
             var observedByDepth = new Dictionary<int, HashSet<string>>();
             var observedTypeByDepth = new Dictionary<int, string>();
             var observedNameByDepth = new Dictionary<int, string>();
@@ -114,11 +114,11 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                         if (depth == 0 && type != "object") { return false; }
                         if (depth == 1)
                         {
-                            if (topLevel.Contains(name))
+                            if (stringFields.Contains(name))
                             {
                                 if (type != "string") { return false; }
                             }
-                            else if (required.Contains(name))
+                            else if (numberFields.Contains(name))
                             {
                                 if (type != "number" && !((name == "source_user_id" || name == "observed_merchant_id") && type == "null")) { return false; }
                             }
@@ -183,24 +183,24 @@ namespace EvviRa.MerchantTerminal.Diagnostics
             try
             {
             if (entry.Payload == null || Encoding.UTF8.GetByteCount(entry.Payload) > 65536 || !StrictFields(Encoding.UTF8.GetBytes(entry.Payload))) { return false; }
-            var v = JsonCodec.Deserialize<RuntimeDiagnosticWire>(Encoding.UTF8.GetBytes(entry.Payload));
-            if (v == null || v.Schema != "client_runtime_v1" || !Guid.TryParseExact(v.EventId, "D", out _) || v.EventId != entry.EventId
-                || !DateTimeOffset.TryParse(v.At, out var observed) || observed > DateTimeOffset.UtcNow.AddMinutes(5)
-                || (v.IncidentId == null ? v.PartIndex != null || v.PartCount != null : !(Guid.TryParseExact(v.IncidentId, "D", out _) && v.PartIndex >= 0 && v.PartCount >= 1 && v.PartIndex < v.PartCount))
-                || v.Context != null && v.Context.Any(pair => (pair.Key != "order_id" && pair.Key != "http_status" && pair.Key != "occurrence_count" && pair.Key != "session_id" && pair.Key != "generation") || pair.Value < (pair.Key == "generation" ? 0 : 1) || pair.Value > 9007199254740991L || (pair.Key == "http_status" && (pair.Value < 100 || pair.Value > 599)))
-                || v.Platform != "windows" || !Match(v.Version, "^[A-Za-z0-9_.-]{1,64}$")
-                || v.User != entry.SourceUserId || v.Merchant != entry.MerchantId || v.User == null || v.User < 0 || v.User > 9007199254740991L
-                || v.Source != (v.User == 0 ? "anonymous_confirmed" : "known") || (v.Merchant != null && (v.Merchant <= 0 || v.Merchant > 9007199254740991L || v.User == 0))
-                || !Match(v.Operation, "^[A-Za-z0-9_.]{1,96}$") || !Match(v.Page, "^/?[A-Za-z0-9_/.-]{1,160}$")
-                || !Match(v.Code, "^[A-Za-z0-9_.]{1,96}$")
-                || (v.Outcome != "failed" && v.Outcome != "unknown" && v.Outcome != "rejected" && v.Outcome != "recovered")
-                || (v.Correlation != null && !Match(v.Correlation, "^[A-Za-z0-9_.:-]{1,128}$"))
-                || v.Causes == null || v.Causes.Count == 0 || v.Causes.Count > 64
-                || v.Stack == null || v.Stack.Count > 200)
+            var wire = JsonCodec.Deserialize<RuntimeDiagnosticWire>(Encoding.UTF8.GetBytes(entry.Payload));
+            if (wire == null || wire.Schema != "client_runtime_v1" || !Guid.TryParseExact(wire.EventId, "D", out _) || wire.EventId != entry.EventId
+                || !DateTimeOffset.TryParse(wire.At, out var observed) || observed > DateTimeOffset.UtcNow.AddMinutes(5)
+                || (wire.IncidentId == null ? wire.PartIndex != null || wire.PartCount != null : !(Guid.TryParseExact(wire.IncidentId, "D", out _) && wire.PartIndex >= 0 && wire.PartCount >= 1 && wire.PartIndex < wire.PartCount))
+                || wire.Context != null && wire.Context.Any(pair => (pair.Key != "order_id" && pair.Key != "http_status" && pair.Key != "occurrence_count" && pair.Key != "session_id" && pair.Key != "generation") || pair.Value < (pair.Key == "generation" ? 0 : 1) || pair.Value > 9007199254740991L || (pair.Key == "http_status" && (pair.Value < 100 || pair.Value > 599)))
+                || wire.Platform != "windows" || !Match(wire.Version, "^[A-Za-z0-9_.-]{1,64}$")
+                || wire.User != entry.SourceUserId || wire.Merchant != entry.MerchantId || wire.User == null || wire.User < 0 || wire.User > 9007199254740991L
+                || wire.Source != (wire.User == 0 ? "anonymous_confirmed" : "known") || (wire.Merchant != null && (wire.Merchant <= 0 || wire.Merchant > 9007199254740991L || wire.User == 0))
+                || !Match(wire.Operation, "^[A-Za-z0-9_.]{1,96}$") || !Match(wire.Page, "^/?[A-Za-z0-9_/.-]{1,160}$")
+                || !Match(wire.Code, "^[A-Za-z0-9_.]{1,96}$")
+                || (wire.Outcome != "failed" && wire.Outcome != "unknown" && wire.Outcome != "rejected" && wire.Outcome != "recovered")
+                || (wire.Correlation != null && !Match(wire.Correlation, "^[A-Za-z0-9_.:-]{1,128}$"))
+                || wire.Causes == null || wire.Causes.Count == 0 || wire.Causes.Count > 64
+                || wire.Stack == null || wire.Stack.Count > 200)
             {
                 return false;
             }
-            foreach (var cause in v.Causes)
+            foreach (var cause in wire.Causes)
             {
                 if (cause == null || cause.Count == 0) { return false; }
                 foreach (var pair in cause)
@@ -219,11 +219,11 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                     }
                 }
             }
-            if (!RuntimeNavigationEvidenceValidator.Validate(v.Causes))
+            if (!RuntimeNavigationEvidenceValidator.Validate(wire.Causes))
             {
                 return false;
             }
-            foreach (var frame in v.Stack)
+            foreach (var frame in wire.Stack)
             {
                 if (!Match(frame, "^windows:[A-Za-z0-9_/.$<>-]{1,200}#[A-Za-z0-9_.$<>-]{1,160}:[0-9]+(:[0-9]+)?$")) { return false; }
             }
@@ -313,7 +313,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                     {
                         if (i >= causes.Count) { return false; }
                         var field = causes[i++];
-                        string envelope, type, relation, text;
+                        string envelope, type, relation;
                         if (!field.TryGetValue("message", out envelope) || !field.TryGetValue("type", out type) || type != "NavigationCauseEvidence" || !field.TryGetValue("code", out var code) || code != "WEAPP_NAVIGATION_CAUSE" || !field.TryGetValue("relation", out relation) || relation != "navigation_cause" || string.IsNullOrEmpty(envelope) || Encoding.UTF8.GetByteCount(envelope) > 1024) { return false; }
                         var evidence = new Parser(envelope).Read() as Dictionary<string, object>;
                         string[] fields = { "path", "value_type", "segment_index", "segment_count", "text" };
