@@ -172,7 +172,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
         {
             string eventId = Guid.NewGuid().ToString();
             bool known = owner != null && owner.UserId.HasValue;
-            long? source = known ? owner.UserId : (long?)null;
+            long? source = known ? owner.UserId : null;
             long? merchant = source.HasValue && source.Value > 0 ? owner.MerchantId : null;
             DescribeError(error, out List<object> causes, out List<object> stack);
             SortedDictionary<string, object> payload = new SortedDictionary<string, object>(StringComparer.Ordinal)
@@ -300,7 +300,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
             if (value is IDictionary<string, object> map) return "{" + string.Join(",", map.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => Canonical(p.Key) + ":" + Canonical(p.Value))) + "}";
             if (value is IEnumerable<object> list) return "[" + string.Join(",", list.Select(Canonical)) + "]";
             if (value is long || value is int) return Convert.ToString(value, CultureInfo.InvariantCulture);
-            if (value is bool b2) return b2 ? "true" : "false";
+            if (value is bool boolean) return boolean ? "true" : "false";
             throw new ArgumentException("Unsupported canonical diagnostic value.");
         }
 
@@ -490,12 +490,12 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                     continue;
                 }
                 if (!entry.SourceUserId.HasValue || entry.State == "conflict") continue;
-                if ((entry.SourceUserId.Value > 0 && (current == null || current.UserId != entry.SourceUserId))) continue;
+                if (entry.SourceUserId.Value > 0 && (current == null || current.UserId != entry.SourceUserId)) continue;
                 if ((entry.State == "auth_wait" || entry.State == "scope_wait") && entry.CredentialRevision == (current == null ? null : current.CredentialRevision))
                     continue;
                 if (entry.State == "contract_rejected" &&
                     (!RuntimeDiagnosticValidator.SupportsRevision(budget.ReceiverRevision, entry) ||
-                    (entry.ReceiverRevision == budget.ReceiverRevision && entry.BlockedCodecRevision == "1.0.6") ||
+                    (entry.ReceiverRevision == budget.ReceiverRevision && entry.BlockedCodecRevision == RuntimeDiagnosticValidator.LocalSchemaRevision) ||
                     !RuntimeDiagnosticValidator.Validate(entry)))
                     continue;
                 bool contractRetry = entry.State == "contract_rejected";
@@ -512,8 +512,8 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                 if (!RuntimeDiagnosticValidator.Validate(entry))
                 {
                     entry.State = "contract_rejected";
-                    entry.ReceiverRevision = "1.0.6";
-                    entry.BlockedCodecRevision = "1.0.6";
+                    entry.ReceiverRevision = RuntimeDiagnosticValidator.LocalSchemaRevision;
+                    entry.BlockedCodecRevision = RuntimeDiagnosticValidator.LocalSchemaRevision;
                     entry.LastFailure = "local_contract_invalid";
                     Save(entry);
                     DeliveryFailure(entry, new SerializationException("Diagnostic local validator rejected immutable occurrence."), "local_contract");
@@ -522,7 +522,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                 if (contractRetry)
                 {
                     entry.ReceiverRevision = budget.ReceiverRevision;
-                    entry.BlockedCodecRevision = "1.0.6";
+                    entry.BlockedCodecRevision = RuntimeDiagnosticValidator.LocalSchemaRevision;
                 }
                 entry.Attempts++;
                 entry.State = "result_unknown";
@@ -549,17 +549,17 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
                 catch (Exception error)
                 {
-                    ApiException api2 = error as ApiException;
-                    int status = api2 == null ? 0 : (int)api2.StatusCode;
-                    entry.LastFailure = api2 == null ? Redaction.SafeCode(error.GetType().Name) : api2.SafeCode;
+                    ApiException apiError = error as ApiException;
+                    int status = apiError == null ? 0 : (int)apiError.StatusCode;
+                    entry.LastFailure = apiError == null ? Redaction.SafeCode(error.GetType().Name) : apiError.SafeCode;
                     entry.RetryAt = DateTimeOffset.UtcNow.AddSeconds(Math.Min(300, Math.Pow(2, Math.Min(8, entry.Attempts))));
                     if (status == 400 || status == 422)
                     {
                         entry.State = "contract_rejected";
                         entry.ReceiverRevision = budget.ReceiverRevision;
-                        entry.BlockedCodecRevision = "1.0.6";
+                        entry.BlockedCodecRevision = RuntimeDiagnosticValidator.LocalSchemaRevision;
                     }
-                    else if (status == 409 && api2.ApiCode != 40901) entry.State = "conflict";
+                    else if (status == 409 && apiError.ApiCode != 40901) entry.State = "conflict";
                     else if (status == 401 || status == 403)
                     {
                         entry.State = status == 401 ? "auth_wait" : "scope_wait";
@@ -568,7 +568,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                     else if (status == 429)
                     {
                         entry.State = "rate_wait";
-                        budget.NextAt = DateTimeOffset.UtcNow.AddSeconds(Math.Max(4, api2.RetryAfterSeconds));
+                        budget.NextAt = DateTimeOffset.UtcNow.AddSeconds(Math.Max(4, apiError.RetryAfterSeconds));
                         budgetStore.Save(budget);
                     }
                     else entry.State = "result_unknown";
