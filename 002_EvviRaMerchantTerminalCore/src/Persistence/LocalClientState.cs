@@ -13,7 +13,7 @@ namespace EvviRa.MerchantTerminal.Persistence
     {
         public LocalClientState()
         {
-            SchemaVersion = 6;
+            SchemaVersion = CurrentSchemaVersion;
             SeenEventIds = new List<string>();
             PendingAttention = new List<PendingAttentionItem>();
             PendingDeliveryAcks = new List<PendingDeliveryAck>();
@@ -381,7 +381,7 @@ namespace EvviRa.MerchantTerminal.Persistence
                 Settings.DedicatedModeInitialized = false;
                 Settings.DedicatedModeUserConfigured = false;
             }
-            SchemaVersion = 6;
+            SchemaVersion = CurrentSchemaVersion;
         }
 
         private static bool TryParseStrictUtcTimestamp(string value, out DateTimeOffset parsed)
