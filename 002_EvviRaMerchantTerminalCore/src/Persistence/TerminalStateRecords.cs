@@ -406,8 +406,8 @@ namespace EvviRa.MerchantTerminal.Persistence
                 || !MerchantApiClient.IsCanonicalUuidV4(ClaimToken)
                 || string.IsNullOrWhiteSpace(ExecutorDeviceFingerprint) || ExecutorDeviceFingerprint.Length != 16
                 || (State == "claiming" ? AttemptId != 0L || ClaimEpoch != 0L || LeaseExpiresAtUtc != null
-                    : State == "expired" ? !(AttemptId == 0L == (ClaimEpoch == 0L))
-                    : AttemptId <= 0L || !(ClaimEpoch > 0L)) || (LeaseExpiresAtUtc != null && !HasValidUtcTimestamp(LeaseExpiresAtUtc))
+                    : State == "expired" ? (AttemptId == 0L) != (ClaimEpoch == 0L)
+                    : AttemptId <= 0L || ClaimEpoch <= 0L) || (LeaseExpiresAtUtc != null && !HasValidUtcTimestamp(LeaseExpiresAtUtc))
                 || !ValidIntentState(State)
                 || (OutputStartedEvidence && State != "output_started" && State != "submitted" && State != "unknown" && State != "confirmed" && State != "failed" && State != "failed_preflight")
                 || (!OutputStartedEvidence && (State == "output_started" || State == "submitted"))
