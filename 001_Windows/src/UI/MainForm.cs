@@ -483,14 +483,14 @@ public sealed class MainForm : Form
             ?? (object?)state.ServerUnknownPrintAttempts?.FirstOrDefault(item => !item.IsResolved && item.PendingResolution is null)
             ?? state.MerchantUnknownPrintAttempts?.FirstOrDefault(item => !item.IsResolved && item.PendingResolution is null);
         decisionBar.Visible = decision is not null;
-        var order = decision switch
+        var orderName = decision switch
         {
             PrintAttempt attempt => OrderName(attempt.OrderId),
             ServerUnknownPrintAttempt attempt => OrderName(attempt.OrderId),
             MerchantUnknownPrintWorkItem item => item.OrderNo,
             _ => string.Empty
         };
-        decisionLabel.Text = "订单 " + order + " 的小票出纸结果未知，请确认是否已打印出来" + (controller.CanResolveUnknownPrint ? string.Empty : "（请老板或店长登录后确认）");
+        decisionLabel.Text = "订单 " + orderName + " 的小票出纸结果未知，请确认是否已打印出来" + (controller.CanResolveUnknownPrint ? string.Empty : "（请老板或店长登录后确认）");
         printedButton.Enabled = notPrintedButton.Enabled = controller.CanResolveUnknownPrint;
     }
 
