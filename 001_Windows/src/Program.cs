@@ -61,7 +61,7 @@ internal static class Program
         var handler = new HttpClientHandler
         {
             AllowAutoRedirect = false,
-            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             CheckCertificateRevocationList = true,
             UseCookies = false
         };
@@ -98,14 +98,14 @@ internal static class Program
             MessageBox.Show("本地接单状态及其恢复副本均已损坏。为避免重复提醒，程序已停止启动。请导出并保留 EvviRa\\MerchantTerminal 目录后联系技术支持。", "接单终端无法安全启动", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 2;
         }
-        EvviRa.MerchantTerminal.Runtime.WindowsDeviceProfile deviceProfile;
+        WindowsDeviceProfile deviceProfile;
         try { deviceProfile = WindowsDeviceProfileCollector.Capture(); }
         catch (Exception)
         {
             diagnostics.Record("device_profile_unavailable", 0, 0, null, 0, null);
-            deviceProfile = new EvviRa.MerchantTerminal.Runtime.WindowsDeviceProfile();
+            deviceProfile = new WindowsDeviceProfile();
         }
-        var deviceRecommendation = EvviRa.MerchantTerminal.Runtime.DeviceModeRecommendation.Evaluate(deviceProfile);
+        var deviceRecommendation = DeviceModeRecommendation.Evaluate(deviceProfile);
         var firstRunRecommendationApplied = controller.InitializeLocalDeviceMode(deviceRecommendation);
         var autoStartDedicatedMode = firstRunRecommendationApplied && deviceRecommendation.UseDedicatedMode;
         if (firstRunRecommendationApplied)
