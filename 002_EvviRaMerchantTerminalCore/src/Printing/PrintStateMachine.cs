@@ -21,7 +21,7 @@ public static class PrintStateMachine
         {
             if (attempt.State == "confirmed" && IsLegacyUnknownSubmissionCode(attempt.SafeCode))
             {
-                // Phase 1 persisted "confirmed" before this marker existed. Restore Phase 2 fail-closed.
+                // Older saved state recorded "confirmed" before this marker existed. Restore the fail-closed unknown state.
                 attempt.State = "unknown";
                 attempt.OutputStartedEvidence = true;
             }
