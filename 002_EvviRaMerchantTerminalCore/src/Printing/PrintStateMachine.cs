@@ -70,7 +70,7 @@ public static class PrintStateMachine
         if (state.PrintAttempts.Any(item => item.ProtocolVersion != 2 &&
                 string.Equals(item.EventKey, eventKey, StringComparison.Ordinal)))
             throw new InvalidOperationException("This local print event already exists.");
-        if (state.PrintAttempts.Count(item => item != null && item.ProtocolVersion != 2 && item.IsUnresolved) >= 500)
+        if (state.PrintAttempts.Count(item => item != null && item.ProtocolVersion != 2 && item.IsUnresolved) >= LocalClientState.MaximumUnresolvedPrintAttempts)
             throw new InvalidOperationException("Unresolved local print capacity is full.");
         string now = nowUtc.UtcDateTime.ToString("O");
         var attempt = new PrintAttempt
@@ -266,7 +266,7 @@ public static class PrintStateMachine
                 (item.IntentId == intentId || string.Equals(item.IntentKey, intentKey, StringComparison.Ordinal))))
             throw new InvalidOperationException("This print intent already has local evidence.");
         string printerFingerprint = Redaction.Fingerprint(printerName);
-        if (state.PrintAttempts.Count(item => item != null && item.ProtocolVersion == 2 && item.IsUnresolved) >= 500)
+        if (state.PrintAttempts.Count(item => item != null && item.ProtocolVersion == 2 && item.IsUnresolved) >= LocalClientState.MaximumUnresolvedPrintAttempts)
             throw new InvalidOperationException("Unresolved print capacity is full.");
         string now = nowUtc.UtcDateTime.ToString("O");
         var attempt = new PrintAttempt
