@@ -91,7 +91,7 @@ namespace EvviRa.MerchantTerminal.Printing
             if (amount < 0) throw new InvalidReceiptException("Original order amount is negative.", "order_receipt_negative_" + field, null, orderId);
         }
         private static string Display(string value, string fallback) { return string.IsNullOrWhiteSpace(value) ? fallback : value.Trim(); }
-        private static string Money(long fen) { return "¥" + ((decimal)fen / 100m).ToString("0.00", CultureInfo.InvariantCulture); }
+        private static string Money(long fen) { return "¥" + (fen / 100m).ToString("0.00", CultureInfo.InvariantCulture); }
         private static string OrderTypeLabel(string orderType)
         {
             switch (orderType)
