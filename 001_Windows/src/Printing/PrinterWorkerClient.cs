@@ -139,8 +139,8 @@ internal sealed class PrinterWorkerClient : IPrinterClient
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            writeTask = PrinterWorkerFrame.WriteAsync(process.StandardInput.BaseStream, requestFrame, 4194304, ioCancellation.Token);
-            readTask = PrinterWorkerFrame.ReadAsync(process.StandardOutput.BaseStream, 262144, ioCancellation.Token);
+            writeTask = PrinterWorkerFrame.WriteAsync(process.StandardInput.BaseStream, requestFrame, PrinterWorkerFrame.MaximumRequestBytes, ioCancellation.Token);
+            readTask = PrinterWorkerFrame.ReadAsync(process.StandardOutput.BaseStream, PrinterWorkerFrame.MaximumResponseBytes, ioCancellation.Token);
         }
         catch
         {

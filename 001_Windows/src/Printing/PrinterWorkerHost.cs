@@ -15,9 +15,9 @@ internal static class PrinterWorkerHost
         PrinterWorkerRequest? request = null;
         try
         {
-            request = PrinterWorkerFrame.DeserializeRequest(PrinterWorkerFrame.Read(input, 4194304));
+            request = PrinterWorkerFrame.DeserializeRequest(PrinterWorkerFrame.Read(input, PrinterWorkerFrame.MaximumRequestBytes));
             var response = Execute(request, new WindowsPrinterService());
-            PrinterWorkerFrame.Write(output, PrinterWorkerFrame.SerializeResponse(response), 262144);
+            PrinterWorkerFrame.Write(output, PrinterWorkerFrame.SerializeResponse(response), PrinterWorkerFrame.MaximumResponseBytes);
             return 0;
         }
         catch (Exception error)
@@ -34,7 +34,7 @@ internal static class PrinterWorkerHost
                         FailureEvidence = RuntimeDiagnosticExceptionEvidence.Capture(error),
                         Printers = new(),
                     };
-                    PrinterWorkerFrame.Write(output, PrinterWorkerFrame.SerializeResponse(response), 262144);
+                    PrinterWorkerFrame.Write(output, PrinterWorkerFrame.SerializeResponse(response), PrinterWorkerFrame.MaximumResponseBytes);
                 }
                 catch (Exception writeError)
                 {
