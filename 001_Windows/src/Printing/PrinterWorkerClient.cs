@@ -36,10 +36,9 @@ internal sealed class PrinterWorkerClient : IPrinterClient
             },
             InventoryTimeout,
             cancellationToken).ConfigureAwait(false);
-        var outcome = response;
-        return outcome is not null && outcome.Status == "inventory_available"
-            ? PrinterInventory.Discover(() => outcome.Printers)
-            : new(false, new List<string>(), outcome?.SafeCode ?? "printer_worker_timeout") { DiagnosticError = OutcomeError(outcome) };
+        return response is not null && response.Status == "inventory_available"
+            ? PrinterInventory.Discover(() => response.Printers)
+            : new(false, new List<string>(), response?.SafeCode ?? "printer_worker_timeout") { DiagnosticError = OutcomeError(response) };
     }
 
     public async Task<PrintSubmissionResult> SubmitAsync(string printerName, int paperWidthMm, OrderReceiptDocument document, string documentName, CancellationToken cancellationToken)
