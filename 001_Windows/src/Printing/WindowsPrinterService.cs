@@ -92,15 +92,15 @@ internal sealed class WindowsPrinterService
         args.HasMorePages = RenderReceiptPage(args.Graphics, bounds, lines, ref lineIndex);
     }
 
-    internal static RectangleF ContentBounds(SizeF printableSize, Margins padding)
+    internal static RectangleF ContentBounds(SizeF printableSize, Margins margins)
     {
-        var width = printableSize.Width - padding.Left - padding.Right;
-        var height = printableSize.Height - padding.Top - padding.Bottom;
+        var width = printableSize.Width - margins.Left - margins.Right;
+        var height = printableSize.Height - margins.Top - margins.Bottom;
         if (!(width > 0) || !(height > 0) || float.IsInfinity(width) || float.IsInfinity(height))
         {
             throw new InvalidOperationException("Printer has no printable receipt content area.");
         }
-        return new RectangleF(padding.Left, padding.Top, width, height);
+        return new RectangleF(margins.Left, margins.Top, width, height);
     }
 
     internal static bool RenderReceiptPage(Graphics graphics, RectangleF bounds, IList<ReceiptLayoutLine> lines, ref int lineIndex)
