@@ -53,7 +53,7 @@ public sealed class DiagnosticStore : IDisposable
     private readonly RuntimeDiagnosticOutbox outbox;
     private readonly AsyncLocal<RuntimeDiagnosticOwner> operationOwner =
         new AsyncLocal<RuntimeDiagnosticOwner>();
-    private Func<RuntimeDiagnosticOwner> owner;
+    private Func<RuntimeDiagnosticOwner> ownerReader;
     private readonly List<string> pendingFallback = new List<string>();
     public event Action<string, Exception> Fallback;
     public void Dispose() => outbox.Dispose();
@@ -152,7 +152,7 @@ public sealed class DiagnosticStore : IDisposable
     }
 
     public void SetOwnerReader(
-        Func<RuntimeDiagnosticOwner> reader) => owner = reader;
+        Func<RuntimeDiagnosticOwner> reader) => ownerReader = reader;
 
     private RuntimeDiagnosticOwner ReadOwner()
     {
@@ -161,13 +161,13 @@ public sealed class DiagnosticStore : IDisposable
 
     private RuntimeDiagnosticOwner ReadCurrentOwner()
     {
-        if (owner is null)
+        if (ownerReader is null)
         {
             return new RuntimeDiagnosticOwner();
         }
         try
         {
-            return owner();
+            return ownerReader();
         }
         catch (Exception error)
         {
