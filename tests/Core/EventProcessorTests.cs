@@ -25,7 +25,7 @@ public class EventProcessorTests
         var boot = EventProcessor.IngestPage(new LocalClientState(), Page(9, false, Event(4, "new_order", 40)), Now);
         Assert.True(boot.State.EventFeedInitialized);
         Assert.Equal(9, boot.State.EventCursor);
-        Assert.Single(boot.ImmediateUrgeEvents);
+        Assert.Single(boot.ImmediateAttentionEvents);
 
         Assert.Throws<InvalidEventException>(() => EventProcessor.IngestPage(boot.State, Page(9, true), Now));
         Assert.Throws<InvalidEventException>(() => EventProcessor.IngestPage(boot.State, Page(9, false, Event(9, "order_urge", 40)), Now));
@@ -35,7 +35,7 @@ public class EventProcessorTests
             Event(11, "order_urge", 41, minutesAgo: 31),
             Event(12, "order_urge", 42)), Now);
         Assert.Equal(new long[] { 11, 12 }, next.SessionEvents.Select(e => e.Id));
-        Assert.Equal(new long[] { 12 }, next.ImmediateUrgeEvents.Select(e => e.Id));
+        Assert.Equal(new long[] { 12 }, next.ImmediateAttentionEvents.Select(e => e.Id));
         Assert.Equal(new long[] { 40, 42 }, next.State.PendingAttention.Select(a => a.OrderId).OrderBy(id => id));
         Assert.Equal(12, next.State.EventCursor);
     }

@@ -9,15 +9,15 @@ namespace EvviRa.MerchantTerminal.Runtime
         public EventIngestResult(
             LocalClientState state,
             List<MerchantOrderEventEnvelope> sessionEvents,
-            List<MerchantOrderEventEnvelope> immediateUrgeEvents)
+            List<MerchantOrderEventEnvelope> immediateAttentionEvents)
         {
             State = state;
             SessionEvents = sessionEvents;
-            ImmediateUrgeEvents = immediateUrgeEvents;
+            ImmediateAttentionEvents = immediateAttentionEvents;
         }
 
         public LocalClientState State { get; }
         public List<MerchantOrderEventEnvelope> SessionEvents { get; }
-        public List<MerchantOrderEventEnvelope> ImmediateUrgeEvents { get; }
+        public List<MerchantOrderEventEnvelope> ImmediateAttentionEvents { get; }
     }
 }

@@ -28,7 +28,7 @@ namespace EvviRa.MerchantTerminal.Runtime
 
             List<MerchantOrderEventEnvelope> sessionEvents =
                 new List<MerchantOrderEventEnvelope>();
-            List<MerchantOrderEventEnvelope> immediateUrgeEvents =
+            List<MerchantOrderEventEnvelope> immediateAttentionEvents =
                 new List<MerchantOrderEventEnvelope>();
             foreach (MerchantOrderEventEnvelope item in events)
             {
@@ -84,7 +84,7 @@ namespace EvviRa.MerchantTerminal.Runtime
                             OccurredAt = item.OccurredAt,
                             FirstSeenUtc = nowUtc.UtcDateTime.ToString("O")
                         });
-                        immediateUrgeEvents.Add(item);
+                        immediateAttentionEvents.Add(item);
                     }
                     else if (AttentionPriority(item.EventType) >
                                  AttentionPriority(existing.EventType) ||
@@ -107,16 +107,16 @@ namespace EvviRa.MerchantTerminal.Runtime
                             OccurredAt = item.OccurredAt,
                             FirstSeenUtc = nowUtc.UtcDateTime.ToString("O")
                         });
-                        immediateUrgeEvents.Add(item);
+                        immediateAttentionEvents.Add(item);
                     }
                 }
             }
-            if (immediateUrgeEvents.Count > 0)
+            if (immediateAttentionEvents.Count > 0)
             {
                 HashSet<string> stillPendingEvents = new HashSet<string>(
                     state.PendingAttention.Select(item => item.EventId),
                     StringComparer.Ordinal);
-                immediateUrgeEvents = immediateUrgeEvents
+                immediateAttentionEvents = immediateAttentionEvents
                     .Where(item => stillPendingEvents.Contains(item.EventId))
                     .ToList();
             }
@@ -125,7 +125,7 @@ namespace EvviRa.MerchantTerminal.Runtime
             state.EventFeedInitialized = true;
             state.LastSuccessfulSyncUtc = nowUtc.UtcDateTime.ToString("O");
             state.Normalize();
-            return new EventIngestResult(state, sessionEvents, immediateUrgeEvents);
+            return new EventIngestResult(state, sessionEvents, immediateAttentionEvents);
         }
 
         private static IList<MerchantOrderEventEnvelope> ValidatePage(
