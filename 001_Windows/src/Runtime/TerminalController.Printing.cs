@@ -90,7 +90,7 @@ public sealed partial class TerminalController : IDisposable
             {
                 return null;
             }
-            // 错误/设备过期回执在升级成功后立即退出待未知战场。若继续保留旧未知记录，
+            // 错误/设备过期回执在升级成功后立即退出待定未知列表。若继续保留旧未知记录，
             // 后续 resolved outcome 将命中同一 attempt 并被拒绝，打印只能在本次真实
             // 错误中永久停滞。
             candidate.ServerUnknownPrintAttempts.RemoveAll(item => item.AttemptId == recovery.AttemptId);
