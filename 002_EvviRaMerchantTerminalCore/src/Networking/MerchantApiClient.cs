@@ -79,7 +79,7 @@ namespace EvviRa.MerchantTerminal.Networking {
             httpClient.DefaultRequestHeaders.Accept.Add(
                 new MediaTypeWithQualityHeaderValue("application/json")
             );
-            System.Version assemblyVersion = typeof(MerchantApiClient)
+            Version assemblyVersion = typeof(MerchantApiClient)
                 .Assembly
                 .GetName()
                 .Version;
@@ -1585,8 +1585,8 @@ namespace EvviRa.MerchantTerminal.Networking {
                 || !response.Headers.TryGetValues(AuthenticationRejectedHeader, out values)) {
                 return null;
             }
-            String[] array = values.ToArray();
-            return array.Length == 1 ? array[0] : null;
+            String[] rejections = values.ToArray();
+            return rejections.Length == 1 ? rejections[0] : null;
         }
 
         private static String ApiSafeCode(int apiCode) {
@@ -2665,7 +2665,7 @@ namespace EvviRa.MerchantTerminal.Networking {
             }
         }
 
-        private System.IDisposable EnterOperation() {
+        private IDisposable EnterOperation() {
             lock (lifecycleGate) {
                 if (disposed) {
                     throw new ObjectDisposedException(GetType().FullName);
