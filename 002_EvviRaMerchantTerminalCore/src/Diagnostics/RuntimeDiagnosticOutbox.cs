@@ -475,7 +475,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                 if (entry.Receipt != null)
                 {
                     if (RuntimeDiagnosticValidator.HasExactReceipt(entry)) Cleanup(path, entry);
-                    else
+                    else if (entry.State != "conflict")
                     {
                         entry.State = "conflict";
                         entry.LastFailure = "receipt_checkpoint_conflict";

@@ -181,7 +181,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                 if (cause == null || cause.Count == 0 || cause.Count > 4 || !cause.ContainsKey("type")) throw new InvalidDataException("Worker diagnostic cause is invalid.");
                 foreach (var field in cause)
                 {
-                    string pattern = field.Key == "type" ? "^[A-Za-z0-9_.$]{1,256}$" : "^[A-Za-z0-9_.]{1,96}$";
+                    string pattern = field.Key == "type" ? "^[A-Za-z0-9_.$]{1,256}\\z" : "^[A-Za-z0-9_.]{1,96}\\z";
                     if ((field.Key != "type" && field.Key != "code" && field.Key != "kind" && field.Key != "relation") || field.Value == null || !Regex.IsMatch(field.Value, pattern, RegexOptions.CultureInvariant)) throw new InvalidDataException("Worker diagnostic field is invalid.");
                     bytes += Encoding.UTF8.GetByteCount(field.Key) + Encoding.UTF8.GetByteCount(field.Value);
                 }
@@ -189,7 +189,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
             }
             foreach (string frame in Stack)
             {
-                if (frame == null || !Regex.IsMatch(frame, "^windows:[A-Za-z0-9_/.$<>-]{1,200}#[A-Za-z0-9_.$<>-]{1,160}:[0-9]+(:[0-9]+)?$", RegexOptions.CultureInvariant)) throw new InvalidDataException("Worker diagnostic frame is invalid.");
+                if (frame == null || !Regex.IsMatch(frame, "^windows:[A-Za-z0-9_/.$<>-]{1,200}#[A-Za-z0-9_.$<>-]{1,160}:[0-9]+(:[0-9]+)?\\z", RegexOptions.CultureInvariant)) throw new InvalidDataException("Worker diagnostic frame is invalid.");
                 bytes += Encoding.UTF8.GetByteCount(frame);
             }
             if (bytes > 131072) throw new InvalidDataException("Worker diagnostic bytes exceed their bounds.");

@@ -207,13 +207,13 @@ namespace EvviRa.MerchantTerminal.Diagnostics
                 {
                     if (pair.Key == "type")
                     {
-                        if (!Match(pair.Value, "^[A-Za-z0-9_.$]{1,256}$")) { return false; }
+                        if (!Match(pair.Value, "^[A-Za-z0-9_.$]{1,256}\\z")) { return false; }
                     }
                     else if (pair.Key == "message")
                     {
                         if (string.IsNullOrEmpty(pair.Value) || Encoding.UTF8.GetByteCount(pair.Value) > 1024) { return false; }
                     }
-                    else if ((pair.Key != "code" && pair.Key != "kind" && pair.Key != "relation") || !Match(pair.Value, "^[A-Za-z0-9_.]{1,96}$"))
+                    else if ((pair.Key != "code" && pair.Key != "kind" && pair.Key != "relation") || !Match(pair.Value, "^[A-Za-z0-9_.]{1,96}\\z"))
                     {
                         return false;
                     }
@@ -225,7 +225,7 @@ namespace EvviRa.MerchantTerminal.Diagnostics
             }
             foreach (var frame in wire.Stack)
             {
-                if (!Match(frame, "^windows:[A-Za-z0-9_/.$<>-]{1,200}#[A-Za-z0-9_.$<>-]{1,160}:[0-9]+(:[0-9]+)?$")) { return false; }
+                if (!Match(frame, "^windows:[A-Za-z0-9_/.$<>-]{1,200}#[A-Za-z0-9_.$<>-]{1,160}:[0-9]+(:[0-9]+)?\\z")) { return false; }
             }
             return RuntimeDiagnosticOutbox.Hash(Encoding.UTF8.GetBytes(entry.Payload)) == entry.PayloadHash;
             }

@@ -1463,7 +1463,7 @@ namespace EvviRa.MerchantTerminal.Networking {
                             content,
                             linkedCancellation.Token
                         ).ConfigureAwait(false);
-                        if (responseBody.Length == 0
+                        if ((responseBody.Length == 0 && response.IsSuccessStatusCode)
                             || responseBody.Length > MaximumResponseBytes) {
                             throw InvalidResponse();
                         }
