@@ -1,7 +1,10 @@
 using System.Reflection;
 using System.Windows.Forms;
+using EvviRa.MerchantTerminal.Networking;
 using EvviRa.MerchantTerminal.Persistence;
 using EvviRa.MerchantTerminal.Printing;
+using EvviRa.MerchantTerminal.Runtime;
+using EvviRa.MerchantTerminal.Tests.Core;
 using EvviRa.MerchantTerminal.Windows.Printing;
 using EvviRa.MerchantTerminal.Windows.Runtime;
 using EvviRa.MerchantTerminal.Windows.UI;
@@ -91,6 +94,19 @@ public class MainFormTests
     });
 
     [Fact]
+    public void LoginQrThatCannotBeDrawnOffersANewCode() => OnUi(() =>
+    {
+        const string undrawableQr = "iVBORw0KGgoAAAANSUhEUgAAABUAAAAVCAAAAACMfPpKAAAAEUlEQVRub3QgYSB6bGliIHN0cmVhbUUA3FEAAAAASUVORK5CYII=";
+        using var api = new MerchantApiClient(new Uri("https://api.terminal-service.example"), new MerchantApiClientEnvelopeTests.Answer(
+            "{\"code\":0,\"data\":{\"status\":\"pending\",\"code\":\"12345678\",\"poll_token\":\"" + new string('a', 64) +
+            "\",\"expires_in_seconds\":300,\"poll_interval_seconds\":2,\"qr_code_base64\":\"" + undrawableQr + "\"}}"),
+            new MerchantApiClientEnvelopeTests.NoTokens(), new EndpointCatalog());
+        using var login = new LoginControl(api, StubApi.DeviceId);
+        _ = login.StartNewSessionAsync();
+        Until(() => All(login).OfType<Label>().Any(label => label.Text == "登录二维码数据不完整") && All(login).OfType<Button>().Single().Enabled, 10);
+    });
+
+    [Fact]
     public void AttentionIsShownVoicedAndAcknowledged() => OnUi(() =>
     {
         using var h = new TerminalHarness();
@@ -106,6 +122,18 @@ public class MainFormTests
         Button(form, "确认第一条提醒").PerformClick();
         Until(() => Stub(h, s => s.Events.Single(e => e.Event.EventType == "order_cancelled").AttentionAcked) && !Shows(form, "订单已取消"));
     });
+
+    [Fact]
+    public void StopEndsAnAlertThatANewerAlertFollowed()
+    {
+        var results = new System.Collections.Concurrent.ConcurrentQueue<AlertPlaybackResult>();
+        using var player = new Mp3AlertPlayer(command => 0, alias => "playing");
+        player.Play(AlertVoicePrompt.NewOrder, results.Enqueue);
+        player.Play(AlertVoicePrompt.OrderUrge, results.Enqueue);
+        player.Stop();
+        Until(() => results.Count == 2, 10);
+        Assert.All(results, result => Assert.Equal(AlertPlaybackResult.Cancelled, result));
+    }
 
     [Fact]
     public void PrintButtonPrintsTheSelectedOrderOnceAPrinterIsSet() => OnUi(() =>

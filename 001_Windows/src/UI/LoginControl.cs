@@ -148,7 +148,7 @@ public sealed class LoginControl : UserControl
             return;
         }
         stateLabel.Text = "等待小程序确认";
-        ShowQr(session.QrCodeBase64);
+        if (!ShowQr(session.QrCodeBase64)) return;
         if (!LoginPollingPolicy.IsValidLifetime(session.ExpiresInSeconds))
         {
             ShowFailure("登录二维码有效期无效，请重新获取");
@@ -284,12 +284,13 @@ public sealed class LoginControl : UserControl
         retryButton.Enabled = true;
     }
 
-    private void ShowQr(string qrCodeBase64)
+    private bool ShowQr(string qrCodeBase64)
     {
-        try { SetQrImage(RenderQr(qrCodeBase64)); }
-        catch (ArgumentException) { SetQrImage(null); }
-        catch (InvalidDataException) { SetQrImage(null); }
-        catch (System.Runtime.InteropServices.ExternalException) { SetQrImage(null); }
+        try { SetQrImage(RenderQr(qrCodeBase64)); return true; }
+        catch (ArgumentException) { ShowFailure("登录二维码数据不完整"); }
+        catch (InvalidDataException) { ShowFailure("登录二维码数据不完整"); }
+        catch (System.Runtime.InteropServices.ExternalException) { ShowFailure("登录二维码数据不完整"); }
+        return false;
     }
 
     private static System.Drawing.Bitmap RenderQr(string qrCodeBase64)
